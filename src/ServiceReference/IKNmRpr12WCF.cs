@@ -1,0 +1,66 @@
+namespace KNmRpr12BD.ServiceReference {
+    using System;
+    
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://kactus", ConfigurationName="ServiceReference.IKNmRpr12WCF", SessionMode=System.ServiceModel.SessionMode.Required)]
+    public interface IKNmRpr12WCF {
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AS_ApplyUpdates", ReplyAction="http://kactus/IKNmRpr12WCF/AS_ApplyUpdatesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AS_GetRecords", ReplyAction="http://kactus/IKNmRpr12WCF/AS_GetRecordsResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AS_DataRequest", ReplyAction="http://kactus/IKNmRpr12WCF/AS_DataRequestResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_DataRequest(string ProviderName, object[] Data);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmRpr12WCF/AS_GetProviderNamesResponse")]
+        object AS_GetProviderNames();
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AS_GetParams", ReplyAction="http://kactus/IKNmRpr12WCF/AS_GetParamsResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_GetParams(string ProviderName, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AS_RowRequest", ReplyAction="http://kactus/IKNmRpr12WCF/AS_RowRequestResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AS_Execute", ReplyAction="http://kactus/IKNmRpr12WCF/AS_ExecuteResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/ProgramLogin", ReplyAction="http://kactus/IKNmRpr12WCF/ProgramLoginResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/Generic", ReplyAction="http://kactus/IKNmRpr12WCF/GenericResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int Generic(object[] pDataIN, out object[] pDataOUT);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/BuscarFechaServidor", ReplyAction="http://kactus/IKNmRpr12WCF/BuscarFechaServidorResponse")]
+        System.DateTime BuscarFechaServidor();
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/ActualizarSalidas", ReplyAction="http://kactus/IKNmRpr12WCF/ActualizarSalidasResponse")]
+        void ActualizarSalidas(string pStCodProg);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/BuscarPathProgramaArreglo", ReplyAction="http://kactus/IKNmRpr12WCF/BuscarPathProgramaArregloResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        void BuscarPathProgramaArreglo(object[] pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object[] pDataOUT);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/GenerarRMT", ReplyAction="http://kactus/IKNmRpr12WCF/GenerarRMTResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int GenerarRMT(object[] pDataIN);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/AsignaEmpresa", ReplyAction="http://kactus/IKNmRpr12WCF/AsignaEmpresaResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        void AsignaEmpresa(object[] pDataIN);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmRpr12WCF/EjecutarSQL", ReplyAction="http://kactus/IKNmRpr12WCF/EjecutarSQLResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
+        int EjecutarSQL(object[] pDataIN, out object[] pDataOUT, out string pStError);
+    }
+}
