@@ -58,7 +58,11 @@ namespace KNmRpr12BD
             g_valueB = valueB;
             // Each call replaces the channel. The contract requires a session, so server-side
             // state tied to the old session is gone until ProgramLogin runs again.
+            // The previous channel is aborted, not closed, as it may be the one whose connection dropped.
+            ServiceReference.IKNmRpr12WCF anterior = com;
             com = new ServiceWrapper<ServiceReference.IKNmRpr12WCF>(valueA, valueB).Channel;
+            if (anterior != null)
+                ((IClientChannel)anterior).Abort();
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KNmRpr12BD;
@@ -246,8 +247,10 @@ namespace KNmRpr12BD.Tests
             int registros;
             object parametros = new object[] { "a" };
             object datos = null;
+            IClientChannel anterior = (IClientChannel)typeof(KNmRpr12).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
             ReiniciarServidor();
             Assert.Equal("qry:select:a", cliente.AS_GetRecords("qry", -1, out registros, 0, "select", ref parametros, ref datos));
+            Assert.Equal(CommunicationState.Closed, anterior.State);
 
             ReiniciarServidor();
             object salida;
