@@ -14,7 +14,7 @@ namespace KNmRpr12BD
         /// <summary>
         /// Must be called before any other member, because it creates the channel.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string servicio);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 

@@ -41,7 +41,7 @@ namespace KNmRpr12BD
         /// </summary>
         private void InicializaServer ()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             if (this.ProgramLogin(g_data_in , out g_data_out , out g_Txterror) == 1)
                 throw new COMException(g_Txterror);      
         }
@@ -52,15 +52,15 @@ namespace KNmRpr12BD
 
        
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string servicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = servidor;
+            g_servicio = servicio;
             // Each call replaces the channel. The contract requires a session, so server-side
             // state tied to the old session is gone until ProgramLogin runs again.
             // The previous channel is aborted, not closed, as it may be the one whose connection dropped.
             ServiceReference.IKNmRpr12WCF anterior = com;
-            com = new ServiceWrapper<ServiceReference.IKNmRpr12WCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IKNmRpr12WCF>(servidor, servicio).Channel;
             if (anterior != null)
                 ((IClientChannel)anterior).Abort();
         }
@@ -74,8 +74,8 @@ namespace KNmRpr12BD
         /// <summary>
         /// The endpoint values are kept so InicializaServer can build a fresh channel.
         /// </summary>
-        string g_valueA;
-        string g_valueB;
+        string g_servidor;
+        string g_servicio;
        
 
         /// <summary>

@@ -25,13 +25,13 @@ namespace KNmRpr12Server
         }
 
         /// <summary>
-        /// Opens the host at net.tcp://{valueA}/{valueB}, the same values a caller gives Set_Appserver.
+        /// Opens the host at net.tcp://{servidor}/{servicio}, the same values a caller gives Set_Appserver.
         /// </summary>
-        public static ServiceHost Abrir(string valueA, string valueB)
+        public static ServiceHost Abrir(string servidor, string servicio)
         {
             ServiceHost host = new ServiceHost(typeof(ServidorKNmRpr12));
             host.AddServiceEndpoint(typeof(IKNmRpr12WCF), new NetTcpBinding(SecurityMode.None),
-                "net.tcp://" + valueA + "/" + valueB);
+                "net.tcp://" + servidor + "/" + servicio);
             host.Open();
             return host;
         }
