@@ -137,7 +137,7 @@ namespace KNmRpr12BD
             object[] val;
             // The contract takes object[]. A scalar is wrapped in a one-element array, for example
             // 5 becomes [5] and DBNull becomes [""].
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 val = (object[])Params;
             else
             {
@@ -146,11 +146,11 @@ namespace KNmRpr12BD
             }
             try
             {
-                object iReceive = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref val, ref OwnerData);
+                object valor = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref val, ref OwnerData);
                 // The caller always receives "" in Params. Values the service writes back into val
                 // are not copied back.
                 Params = "";
-                return iReceive;
+                return valor;
             }
             catch (FaultException fe)
             {
@@ -161,16 +161,16 @@ namespace KNmRpr12BD
                 // This call is retried on both a dropped connection and a timeout, reusing the
                 // normalized val.
                 InicializaServer();
-                object iReceive = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref val, ref OwnerData);
+                object valor = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref val, ref OwnerData);
                 Params = "";
-                return iReceive;
+                return valor;
             }
             catch (TimeoutException t)
             {
                 InicializaServer();
-                object iReceive = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref val, ref OwnerData);
+                object valor = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref val, ref OwnerData);
                 Params = "";
-                return iReceive;
+                return valor;
             }
             catch (Exception e)
             {
@@ -193,8 +193,7 @@ namespace KNmRpr12BD
             }
             try
             {
-                object iReceive = com.AS_DataRequest(ProviderName, val);
-                return iReceive;
+                return com.AS_DataRequest(ProviderName, val);
             }
             catch (FaultException fe)
             {
@@ -222,8 +221,7 @@ namespace KNmRpr12BD
         {
             try
             {
-                object iReceive = com.AS_GetProviderNames();
-                return iReceive;
+                return com.AS_GetProviderNames();
             }
             catch (FaultException fe)
             {
@@ -249,8 +247,7 @@ namespace KNmRpr12BD
         {
             try
             {
-                object iReceive = com.AS_GetParams(ProviderName, ref OwnerData);
-                return iReceive;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException fe)
             {
@@ -277,8 +274,7 @@ namespace KNmRpr12BD
 
             try
             {
-                object iReceive = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return iReceive;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException fe)
             {
@@ -341,11 +337,10 @@ namespace KNmRpr12BD
                 // passed, even when it is not object[].
                 g_data_in = p_data_in;
 
-                object[] val = (object[])p_data_in;
                 object[] val1;
                 // The result value is returned unchanged. InicializaServer treats 1 as a failed
                 // login.
-                int iReceive = com.ProgramLogin(val, out val1, out p_txtError);
+                int iReceive = com.ProgramLogin((object[])p_data_in, out val1, out p_txtError);
                 p_data_out = val1;
                 return iReceive;
             }
@@ -478,9 +473,8 @@ namespace KNmRpr12BD
             {
                 // The cast is inside the try, so a wrong type comes back as a COMException whose
                 // text starts with System.InvalidCastException.
-                object[] val = (object[])pArrPrograma;
                 object[] val1;
-                com.BuscarPathProgramaArreglo(val, pStParams, pStTipUsua, pStCodUsua, out val1);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out val1);
                 pDataOUT = val1;
 
             }
@@ -507,9 +501,7 @@ namespace KNmRpr12BD
         {
             try
             {
-                object[] val = (object[])pDataIN;
-                int iReceive = com.GenerarRMT(val);
-                return iReceive;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException fe)
             {
@@ -533,8 +525,7 @@ namespace KNmRpr12BD
         {
             try
             {
-                object[] val = (object[])pDataIN;
-                com.AsignaEmpresa(val);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException fe)
             {
@@ -562,9 +553,8 @@ namespace KNmRpr12BD
         {
             try
             {
-                object[] val = (object[])pDataIN;
                 object[] val1;
-                int iReceive = com.EjecutarSQL(val, out val1, out pStError);
+                int iReceive = com.EjecutarSQL((object[])pDataIN, out val1, out pStError);
                 pDataOUT = val1;
                 return iReceive;
             }
@@ -576,19 +566,16 @@ namespace KNmRpr12BD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                // The cast is repeated because val from the try block is not in scope here.
-                object[] val = (object[])pDataIN;
                 object[] val1;
-                int iReceive = com.EjecutarSQL(val, out val1, out pStError);
+                int iReceive = com.EjecutarSQL((object[])pDataIN, out val1, out pStError);
                 pDataOUT = val1;
                 return iReceive;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object[] val = (object[])pDataIN;
                 object[] val1;
-                int iReceive = com.EjecutarSQL(val, out val1, out pStError);
+                int iReceive = com.EjecutarSQL((object[])pDataIN, out val1, out pStError);
                 pDataOUT = val1;
                 return iReceive;
             }
