@@ -98,7 +98,7 @@ namespace KNmRpr12BD
             {
                 throw new System.Runtime.InteropServices.COMException(fe.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // Logs in again on a new channel, then repeats the update once with the same
                 // arguments. OwnerData carries whatever the failed attempt left in it.
@@ -109,7 +109,7 @@ namespace KNmRpr12BD
                 else
                     return valor;
             }
-            catch (TimeoutException t)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object valor = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -156,7 +156,7 @@ namespace KNmRpr12BD
             {
                 throw new System.Runtime.InteropServices.COMException(fe.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // This call is retried on both a dropped connection and a timeout, reusing the
                 // normalized val.
@@ -165,7 +165,7 @@ namespace KNmRpr12BD
                 Params = "";
                 return valor;
             }
-            catch (TimeoutException t)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object valor = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref val, ref OwnerData);
@@ -199,7 +199,7 @@ namespace KNmRpr12BD
             {
                 throw new System.Runtime.InteropServices.COMException(fe.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // Only a dropped connection is retried here. A timeout is reported with Message.
                 InicializaServer();
@@ -227,7 +227,7 @@ namespace KNmRpr12BD
             {
                 throw new System.Runtime.InteropServices.COMException(fe.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // Retried once after logging in again. A second failure escapes unconverted.
                 InicializaServer();
@@ -253,7 +253,7 @@ namespace KNmRpr12BD
             {
                 throw new System.Runtime.InteropServices.COMException(fe.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // Retried once. OwnerData holds whatever the failed attempt left in it.
                 InicializaServer();
@@ -280,7 +280,7 @@ namespace KNmRpr12BD
             {
                 throw new System.Runtime.InteropServices.COMException(fe.Message);
             }
-            catch (System.ServiceModel.CommunicationException e)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // Retried once after logging in again. Timeouts are not retried.
                 InicializaServer();
